@@ -27,7 +27,7 @@ namespace Emails4Melbefen
                 ini.Load(iniPath);
                 var message = new MimeKit.MimeMessage();
                 message.From.Add(new MimeKit.MailboxAddress(itemMail.emEmailFromName, itemMail.emEmailFrom));
-                message.To.Add(new MimeKit.MailboxAddress(itemMail.emEmailTo));
+                message.To.Add(new MimeKit.MailboxAddress(null, itemMail.emEmailTo));
                 message.Subject = itemMail.emEmailSubject;
 
                 itemMail.emEmailText = itemMail.emEmailText ?? "";
