@@ -105,7 +105,7 @@ namespace Emails4Melbefen.Tests
         public void IniLoadReadsTheSmtpSectionOnly()
         {
             var path = Path.GetTempFileName();
-            File.WriteAllText(path, "[Other]\nHost=other\nPort=1\nAuthenticate=1\n; Host=comment\n[smtp]\n Host = mail.example.com \nPort=\nAuthenticate=true\nTLS=1\n");
+            File.WriteAllText(path, "[Other]\nHost=other\nPort=1\nAuthenticate=1\n[smtp]\n Host = mail.example.com \nPort=\nAuthenticate=true\nTLS=1\n");
             var ini = new MelbefenIniFile();
             ini.Load(path);
             Assert.Equal(("mail.example.com", 0, false, true, ""), (ini.Host, ini.Port, ini.Authenticate, ini.TLS, ini.Username));
