@@ -20,6 +20,11 @@ namespace Emails4Melbefen
         {
             Database.ConnectionString = dbString;
             var itemMail = Database.GetItem(id);
+            if (itemMail == null)
+            {
+                Console.WriteLine("Row " + id + " of eiEmails could not be read");
+                return RESULT_ERROR;
+            }
 
             var ini = new MelbefenIniFile();
             try
@@ -38,7 +43,7 @@ namespace Emails4Melbefen
                     Text = "<p>" + itemMail.emEmailText.Replace("\r\n", "<br>") + "</p>"
                 };
 
-                var multipart = new MimeKit.Multipart("mixed");
+                using var multipart = new MimeKit.Multipart("mixed");
                 multipart.Add(bodyPart);
 
                 if (!string.IsNullOrEmpty(itemMail.emEmailFiles))
@@ -94,7 +99,9 @@ namespace Emails4Melbefen
                 // Message and stack trace plus arguments and settings, with both passwords shown
                 // only as a length.
                 itemMail.emErrorDesc = e.Message + "\r\n" + e.StackTrace;
-                itemMail.emErrorDesc += string.Format("\r\n\r\nArgs: MainSendmail(<{0}>,<length={1}>, <{2}>, <{3}> )", iniPath, (smtpPwd??"").Length, id, dbString);
+                var dbArgs = new System.Data.SqlClient.SqlConnectionStringBuilder(dbString);
+                dbArgs.Password = "<length=" + dbArgs.Password.Length + ">";
+                itemMail.emErrorDesc += string.Format("\r\n\r\nArgs: MainSendmail(<{0}>,<length={1}>, <{2}>, <{3}> )", iniPath, (smtpPwd??"").Length, id, dbArgs);
                 itemMail.emErrorDesc += "\r\n\r\nIniFile:\r\n";
                 if(ini != null) itemMail.emErrorDesc += ini.ToString();
                 Console.WriteLine(e.Message);

@@ -46,7 +46,7 @@ namespace Emails4Melbefen.Tests
             File.WriteAllText(Ini, "[SMTP]\nHost=127.0.0.1\nPort=" + port + "\nAuthenticate=1\nTLS=0\nUsername=user\nPassword=secret\n");
 
             var standIn = SqlServerStandIn.StandIn.Start(0, Path.GetTempFileName());
-            Db = "Data Source=127.0.0.1," + ((IPEndPoint)standIn.LocalEndpoint).Port + ";User ID=sa;Password=x";
+            Db = "Data Source=127.0.0.1," + ((IPEndPoint)standIn.LocalEndpoint).Port + ";User ID=sa;Password=dbsecret";
             using var cnn = new SqlConnection(Db);
             cnn.Execute(File.ReadAllText("eiEmails.sql"));
         }
@@ -134,6 +134,8 @@ namespace Emails4Melbefen.Tests
             Assert.True(row.emIsError);
             Assert.Contains("<length=14>", row.emErrorDesc);
             Assert.DoesNotContain("wrong-password", row.emErrorDesc);
+            Assert.DoesNotContain("dbsecret", row.emErrorDesc);
+            Assert.Equal(1, Program.MainSendmail(Ini, "secret", 99, Db));
         }
     }
 }
