@@ -29,8 +29,7 @@ namespace Emails4Melbefen
                                 WHERE [emId] = @id";
                     // Returns null when no row has this emId, so a missing row and a failed query
                     // look the same to the caller.
-                    var item = cnn.QueryFirstOrDefault<TableEmailsItem>(cmd, new { id });
-                    return item;
+                    return cnn.QueryFirstOrDefault<TableEmailsItem>(cmd, new { id });
                 }
             }
             catch (Exception e)
